@@ -164,6 +164,7 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
                 CreatePopup(_samplingRes, true);
                 _samplingRes.choices = samplingOptions;
                 RegisterStringChooser(_samplingRes);
+                RegisterUrl(loadedShaderPath);
 
                 blurIterations = new JSONStorableFloat("Blur Iterations", 3, 0, 6, true, true);
                 RegisterFloat(blurIterations);
@@ -461,10 +462,10 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
                 // pixel size. Example: "0.50" on a 1920x1080 camera gives 960x540.
                 if (passingcam != null && passingbuffer.name== "Screen Space Subsurface Scattering")
                 { 
-                    // float.Parse has no culture argument, so the chooser strings such as "0.125"
-                    // are read with the current culture's decimal separator.
-                    reswidth = (int)(float.Parse(_selectedsamplingRes.val) * passingcam.pixelWidth);
-                    resheight = (int)(float.Parse(_selectedsamplingRes.val) * passingcam.pixelHeight);
+                    // The chooser strings such as "0.125" are parsed with the invariant culture,
+                    // so "0.50" reads as a half under every culture.
+                    reswidth = (int)(float.Parse(_selectedsamplingRes.val, System.Globalization.CultureInfo.InvariantCulture) * passingcam.pixelWidth);
+                    resheight = (int)(float.Parse(_selectedsamplingRes.val, System.Globalization.CultureInfo.InvariantCulture) * passingcam.pixelHeight);
                 }
                 passingbuffer.GetTemporaryRT(blurPass1, reswidth, resheight, 16, FilterMode.Bilinear, RenderTextureFormat.ARGBFloat);
                 passingbuffer.GetTemporaryRT(blurPass2, reswidth, resheight, 16, FilterMode.Bilinear, RenderTextureFormat.ARGBFloat);
@@ -594,6 +595,7 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
                     buffer4.Clear();
                     cam4.RemoveCommandBuffer(camEvent, buffer4);
                     buffer4 = null;
+                    cam4 = null;
                 }
 
 
@@ -602,6 +604,7 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
                     buffer5.Clear();
                     cam5.RemoveCommandBuffer(camEvent, buffer5);
                     buffer5 = null;
+                    cam5 = null;
                 }
             }
         }

@@ -234,6 +234,7 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
                 this.CreatePopup(_samplingRes, true);
                 this._samplingRes.choices = arr;
                 this.RegisterStringChooser(this._samplingRes);
+                this.RegisterUrl(this.loadedShaderPath);
             
                 this.blurIterations = new JSONStorableFloat("Blur Iterations", 3.00f, 0.00f, 6.00f, true, true);
                 this.RegisterFloat(this.blurIterations);
@@ -614,12 +615,14 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
                     buffer4.Clear();
                     cam4.RemoveCommandBuffer(camEvent, buffer4);    
                     buffer4 = null;
+                    cam4 = null;
                 }
                 if (cam5 != null) 
                 {   
                     buffer5.Clear();
                     cam5.RemoveCommandBuffer(camEvent, buffer5);    
                     buffer5 = null;
+                    cam5 = null;
                 }
                 
             } //if buffer end
