@@ -90,6 +90,8 @@ namespace UnityEngine
 
         public void SetTexture(string name, Texture value) => properties[name] = value;
 
+        public Texture GetTexture(string name) => properties.TryGetValue(name, out var value) ? value as Texture : null;
+
         public void CopyPropertiesFromMaterial(Material source)
         {
             foreach (var property in source.properties) properties[property.Key] = property.Value;
