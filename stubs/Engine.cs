@@ -80,6 +80,7 @@ namespace UnityEngine
             return component;
         }
 
+        // The stand-in's scene has no inactive objects, so includeInactive changes nothing.
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             return components.OfType<T>().Concat(children.SelectMany(child => child.GetComponentsInChildren<T>(includeInactive))).ToArray();
