@@ -55,8 +55,10 @@ namespace UnityEngine
 
         public static int PropertyToID(string name)
         {
-            if (!propertyNames.Contains(name)) propertyNames.Add(name);
-            return propertyNames.IndexOf(name);
+            int id = propertyNames.IndexOf(name);
+            if (id >= 0) return id;
+            propertyNames.Add(name);
+            return propertyNames.Count - 1;
         }
 
         internal static string PropertyName(int id) => propertyNames[id];
