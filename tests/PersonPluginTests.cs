@@ -49,7 +49,7 @@ public class PersonPluginTests : PluginRun
         var skin = character.skin;
         character.skin = null;
         Host.AddPlugin("person");
-        Scene.RunFrames(30);
+        Scene.RunFrames(150);
         Assert.Empty(Commands("MainCamera"));
         Assert.Equal(0f, skin.GPUmaterials[0].GetFloat("_Tess"));
 

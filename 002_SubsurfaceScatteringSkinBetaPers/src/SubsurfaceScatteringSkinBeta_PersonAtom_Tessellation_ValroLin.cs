@@ -853,9 +853,9 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
 
         private IEnumerator QueueRescan()
         {
-            // There are at least 5 attempts 0.2 s apart, and up to 200 (about 40 s) while the skin
-            // is still null.
-            if (retryAttempts < 5 || isLoading && retryAttempts < 200)
+            // There are up to 200 attempts 0.2 s apart (about 40 s); the first that finds the skin
+            // starts the plugin.
+            if (retryAttempts < 200)
             {
                 yield return new WaitForSeconds(0.2f);
                 retryAttempts++;
