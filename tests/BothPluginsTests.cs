@@ -15,12 +15,13 @@ public class BothPluginsTests : PluginRun
     static string Other(string kind) => kind == "person" ? "session" : "person";
 
     // Starts the plugin with its file in another folder, which holds the given bundle file under the plugin's bundle name.
-    MVRScript StartElsewhere(string kind, string bundle)
+    MVRScript StartElsewhere(string kind, string bundle, params string[] settings)
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
         if (bundle != null) File.Copy(bundle, Path.Combine(folder, Path.GetFileName(Bundle(kind))));
         var plugin = Host.AddPlugin(kind);
         plugin.manager.plugins["plugin#0"] = Path.Combine(folder, "plugin.cs");
+        foreach (var setting in settings) Host.Restore(plugin, setting);
         Scene.RunFrames(Host.StartFrames);
         return plugin;
     }
@@ -48,9 +49,13 @@ public class BothPluginsTests : PluginRun
     [Theory, InlineData("person"), InlineData("session")]
     public void AShaderPathRestoredFromASceneIsTriedFirst(string kind)
     {
-        var plugin = Host.AddPlugin(kind);
-        Host.Restore(plugin, "shader=" + Bundle(Other(kind)));
-        Scene.RunFrames(Host.StartFrames);
+        var plugin = StartElsewhere(kind, Bundle(Other(kind)), "shader=" + Bundle(kind));
+        Assert.Equal("", ErrorLog);
+        Assert.Equal(Bundle(kind), Param<JSONStorableUrl>(plugin, "shader").val);
+        Assert.NotEmpty(Commands("MainCamera"));
+
+        Host.BuildScene();
+        plugin = Start(kind, "shader=" + Bundle(Other(kind)));
         Assert.Contains(NoMaskShader, ErrorLog);
         Assert.DoesNotContain(NoShader, ErrorLog);
         Assert.Equal(Bundle(kind), Param<JSONStorableUrl>(plugin, "shader").val);

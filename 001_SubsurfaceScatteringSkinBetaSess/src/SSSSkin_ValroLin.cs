@@ -791,7 +791,7 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
         
         private IEnumerator AttemptLoadShader(string url)
         {
-            if (shader != null) yield break;
+            if (maskShader != null) yield break;
             var request = new LoadAssetBundle(url);
             yield return StartCoroutine(request);
             if (!request.success) yield break;               
@@ -842,7 +842,7 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
             if (maskShader == null)
             {
                 // A bundle path saved in the scene is tried first, then the bundle next to the
-                // plugin. AttemptLoadShader returns at once when the shader field is already set.
+                // plugin. AttemptLoadShader returns at once when maskShader is already set.
                 if (loadedShaderPath.val != "")
                     yield return AttemptLoadShader(loadedShaderPath.val);
 
