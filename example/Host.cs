@@ -48,7 +48,7 @@ public static class Host
         session.AddComponent<Atom>().type = "Session";
         var handle = new Material(Shader.Find("Standard")) { name = "Handle" };
         handle.SetTexture("_MainTex", Texture2D.whiteTexture);
-        new GameObject("Handle", session).AddComponent<Renderer>().material = handle;
+        new GameObject("Handle", session).AddComponent<Renderer>().sharedMaterial = handle;
     }
 
     static Camera AddCamera(string name, bool enabled)

@@ -51,6 +51,7 @@ namespace UnityEngine
 
         public static void DestroyImmediate(Object obj)
         {
+            Resources.loaded.Remove(obj);
             if (!(obj is Component component) || component.gameObject == null) return;
             if (component is Behaviour behaviour) behaviour.enabled = false;
             if (component is MonoBehaviour script) script.coroutines.Clear();

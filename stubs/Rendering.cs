@@ -72,9 +72,11 @@ namespace UnityEngine
         // The Geometry queue, which a shader gives unless the material sets another.
         public int renderQueue = 2000;
 
+        // As the engine, a material needs a shader, and it stays loaded until it is destroyed.
         public Material(Shader shader)
         {
             this.shader = shader;
+            Resources.loaded.Add(this);
         }
 
         public Material(Material source) : this(source.shader)
@@ -127,7 +129,15 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public Material material;
+        public Material sharedMaterial;
+    }
+
+    public static class Resources
+    {
+        // Every material made and not destroyed.
+        internal static readonly List<Object> loaded = new List<Object>();
+
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => loaded.OfType<T>().ToArray();
     }
 
     public class Mesh : Object

@@ -45,7 +45,7 @@ public class SessionPluginTests : PluginRun
     }
 
     [Fact]
-    public void TheMaskDrawsTheAtomsRenderersOncePerPerson_AndNoneWithoutPersons()
+    public void TheMaskDrawsTheAtomsRenderersOncePerPerson_AndNoneWithoutPersons_WithNoNewMaterialsEachFrame()
     {
         foreach (var person in Persons()) Object.DestroyImmediate(person);
         Start("session");
@@ -63,5 +63,10 @@ public class SessionPluginTests : PluginRun
         Assert.Equal(12, commands.Count(c => c.EndsWith("material CP_VR_SSSSS_Shader [] pass 0")));
         Assert.Contains("SetGlobalFloat _SoftDepthBias 1.0000001E-05", commands);
         Assert.Equal("Blit _CPSSSSSSource -> CameraTarget material CP_VR_SSSSS_Shader [] pass 1", commands[commands.Count - 4]);
+
+        // The frames' rebuilds make no more materials.
+        int materials = Resources.FindObjectsOfTypeAll<Material>().Length;
+        Scene.RunFrames(10);
+        Assert.Equal(materials, Resources.FindObjectsOfTypeAll<Material>().Length);
     }
 }

@@ -118,6 +118,7 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
         CommandBuffer buffer, buffer1, buffer2, buffer3, buffer4, buffer5;
 
         protected List<Material[]> ourMaterials = new List<Material[]>();
+        private Dictionary<Renderer, Material> maskMaterials = new Dictionary<Renderer, Material>();
 
         CameraEvent camEvent = CameraEvent.BeforeImageEffectsOpaque;
 
@@ -403,7 +404,7 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
 
             // The mask target is first filled by the depth-copy shader with no source texture,
             // before any skin is drawn into it.
-            passedbuffer.Blit(BuiltinRenderTextureType.None, _MaskTexPropId, new Material(copyDepthShader2));
+            passedbuffer.Blit(BuiltinRenderTextureType.None, _MaskTexPropId, copyDepthShadermaterial2);
 
 
 
@@ -416,14 +417,15 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
             {
 
                 // Every renderer under this plugin's own atom is drawn once per entry in
-                // activeSkin. Two people in the scene therefore draw these renderers twice, and a
-                // new Material is created for each draw.
+                // activeSkin. Two people in the scene therefore draw these renderers twice, each
+                // with the one mask material kept for that renderer.
                 foreach (var dazSkin in activeSkin)
                 {
                     foreach (Renderer skinRenderer in containingAtom.GetComponentsInChildren<Renderer>())
                     {
-                        rendmaterial = new Material(maskShader);
-                        rendmaterial.CopyPropertiesFromMaterial(skinRenderer.material);
+                        if (!maskMaterials.TryGetValue(skinRenderer, out rendmaterial))
+                            maskMaterials[skinRenderer] = rendmaterial = new Material(maskShader);
+                        rendmaterial.CopyPropertiesFromMaterial(skinRenderer.sharedMaterial);
                         rendmaterial.SetColor("ScatteringColor", color.colorPicker.currentColor);
                         // With "Use Diffuse Tex as SSS Tex" off, the mask material draws without
                         // the copied diffuse texture.
@@ -492,15 +494,15 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
                     // The four blits ping-pong between the two targets and each iteration ends in
                     // blurPass2. That ordering is why blurPass2, not blurPass1, is bound as
                     // _BlurTex below.
-                    passingbuffer.Blit(blurPass2, blurPass1, new Material(blurshadermaterial2), 0);              //Blur horizontal
+                    passingbuffer.Blit(blurPass2, blurPass1, blurshadermaterial2, 0);              //Blur horizontal
                     passingbuffer.SetGlobalVector("_BlurVec", new Vector4(0f, 1f, 0f, 0f));
-                    passingbuffer.Blit(blurPass1, blurPass2, new Material(blurshadermaterial2), 0);              //Blur vertical
+                    passingbuffer.Blit(blurPass1, blurPass2, blurshadermaterial2, 0);              //Blur vertical
                     // The diagonals are normalized so each step has the same length as the
                     // axis-aligned passes: (1,1) becomes about (0.707,0.707).
                     passingbuffer.SetGlobalVector("_BlurVec", new Vector4(1f, 1f, 0f, 0f).normalized);
-                    passingbuffer.Blit(blurPass2, blurPass1, new Material(blurshadermaterial2), 0);              //Blur diagonal 1
+                    passingbuffer.Blit(blurPass2, blurPass1, blurshadermaterial2, 0);              //Blur diagonal 1
                     passingbuffer.SetGlobalVector("_BlurVec", new Vector4(-1f, 1f, 0f, 0f).normalized);
-                    passingbuffer.Blit(blurPass1, blurPass2, new Material(blurshadermaterial2), 0);              //Blur diagonal 2
+                    passingbuffer.Blit(blurPass1, blurPass2, blurshadermaterial2, 0);              //Blur diagonal 2
                 }
 
                 passingbuffer.SetGlobalTexture("_BlurTex", blurPass2);
@@ -512,7 +514,7 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
                 passingbuffer.SetGlobalFloat("_PreserveOriginal", 1f-affectDirect.val);
                 // Pass 1 of the shader combines the saved source with _BlurTex, _EffectStr and
                 // _PreserveOriginal. These globals must be set above before this blit is recorded.
-                passingbuffer.Blit(temporaryRenderTexture, BuiltinRenderTextureType.CameraTarget, new Material(blurshadermaterial2), 1);            //Final pass to combine processed data with original so we get desired subsurface scattering
+                passingbuffer.Blit(temporaryRenderTexture, BuiltinRenderTextureType.CameraTarget, blurshadermaterial2, 1);            //Final pass to combine processed data with original so we get desired subsurface scattering
                 // Temporary targets are released at the end of the buffer so they can be requested
                 // again on the next frame's rebuild.
                 passingbuffer.ReleaseTemporaryRT(blurPass1);
