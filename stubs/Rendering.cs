@@ -75,7 +75,7 @@ namespace UnityEngine
         // As the engine, a material needs a shader, and it stays loaded until it is destroyed.
         public Material(Shader shader)
         {
-            this.shader = shader;
+            this.shader = shader ?? throw new ArgumentNullException(nameof(shader));
             Resources.loaded.Add(this);
         }
 

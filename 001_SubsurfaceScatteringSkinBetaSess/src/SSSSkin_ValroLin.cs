@@ -802,14 +802,13 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
             sssshader2 = request.GetAsset<Shader>("Assets/Resources folder/CUA/CP_VR_SSSSS_Shader.shader");
             copyDepthShader2 = request.GetAsset<Shader>("Assets/Resources folder/CUA/VAMCP_SSSSS_BlitDepthTextureToDepth.shader");
 
-            rendmaterial = new Material(maskShader);
-            maskmaterial = new Material(maskShader);
-            blurshadermaterial2 = new Material(sssshader2);
-            copyDepthShadermaterial2 = new Material(copyDepthShader2);
-
-
             if (maskShader != null)
             {
+                rendmaterial = new Material(maskShader);
+                maskmaterial = new Material(maskShader);
+                blurshadermaterial2 = new Material(sssshader2);
+                copyDepthShadermaterial2 = new Material(copyDepthShader2);
+
                 // The working bundle path is stored in a storable so later loads can try it first.
                 loadedShaderPath.val = url;
                 loadedAssetBundle = true;

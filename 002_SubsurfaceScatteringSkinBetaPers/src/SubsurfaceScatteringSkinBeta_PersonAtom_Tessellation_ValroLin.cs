@@ -792,13 +792,13 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
             maskShader2 = request.GetAsset<Shader>("Assets/Resources folder/PersonAtomV15/VAMCP_VR_SSSSS_Mask.shader");
             copyDepthShader2 = request.GetAsset<Shader>("Assets/Resources folder/PersonAtomV15/VAMCP_SSSSS_BlitDepthTextureToDepth.shader");
             sssshader2 = request.GetAsset<Shader>("Assets/Resources folder/PersonAtomV15/CP_VR_SSSSS_Shader.shader");
-            blurshadermaterial2 = new Material(sssshader2);
             tessellation = request.GetAsset<Shader>("Assets/Resources folder/PersonAtomV15/UniyuPhongTessellationFixed.shader");
-            copyDepthShadermaterial = new Material(copyDepthShader2);
             // Success is judged by maskShader2 alone. On failure the bundle is released so that a
             // later path can load it.
             if (maskShader2 != null)
             {
+                blurshadermaterial2 = new Material(sssshader2);
+                copyDepthShadermaterial = new Material(copyDepthShader2);
                 loadedShaderPath.val = url;
                 loadedAssetBundle = true;
             }
