@@ -528,10 +528,11 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
 
         void ApplyBuffer()
         {
+            // ApplyBuffer runs both from OnEnable and from nowStart, so the buffers of the last
+            // call are detached before new ones are made.
+            CleanupBuffer();
             cam1 = Camera.main;
             cam1.depthTextureMode = DepthTextureMode.Depth;
-            // This makes a new buffer on every call. ApplyBuffer runs both from OnEnable and from
-            // nowStart, and each call attaches another buffer to the main camera.
             buffer1 = new CommandBuffer();
             buffer1.name = "Screen Space Subsurface Scattering";
             cam1.AddCommandBuffer(camEvent, buffer1);

@@ -300,8 +300,8 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
         protected IEnumerator nowStart()
         {
             
-            // ApplyBuffer also runs from OnEnable, so a new buffer1 is attached here again on
-            // every retry.
+            // ApplyBuffer also runs from OnEnable, so on every retry it detaches the buffers it
+            // attached before and attaches new ones.
             ApplyBuffer();
             // If the skin is still missing, loading and rescanning run again. Only once the skin
             // is present are the per-material tessellation copies created and nowStarted set.
@@ -564,6 +564,7 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
         
         private void ApplyBuffer()
         {
+            CleanupBuffer();
             cam1 = Camera.main;
             cam1.depthTextureMode = DepthTextureMode.Depth;
             buffer1 = new CommandBuffer();
