@@ -49,6 +49,9 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object => Scene.Components().OfType<T>().ToArray();
 
+        // The engine destroys at the end of the frame; the stand-in does so at once.
+        public static void Destroy(Object obj) => DestroyImmediate(obj);
+
         public static void DestroyImmediate(Object obj)
         {
             Resources.loaded.Remove(obj);

@@ -755,18 +755,22 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
         // Callbacks 
         private void FaceTextureLoaded(Texture2D tex)
         {
+            if (textureFace != null) Destroy(textureFace);
             textureFace = tex;
         }
         private void TorsoTextureLoaded(Texture2D tex)
         {
+            if (textureTorso != null) Destroy(textureTorso);
             textureTorso = tex;
         }
         private void LimbsTextureLoaded(Texture2D tex)
         {
+            if (textureLimbs != null) Destroy(textureLimbs);
             textureLimbs = tex;
         }
         private void GensTextureLoaded(Texture2D tex)
         {
+            if (textureGens != null) Destroy(textureGens);
             textureGens = tex;
         }
         
