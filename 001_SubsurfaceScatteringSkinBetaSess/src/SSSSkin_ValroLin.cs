@@ -216,13 +216,13 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
         private void fixScalp()
         {
                 //Just for scalp to not render over water
-                var something = containingAtom.gameObject.GetComponentsInChildren<DAZSkinWrap>(false);
-                foreach (var thing in something)
+                var skinWraps = containingAtom.gameObject.GetComponentsInChildren<DAZSkinWrap>(false);
+                foreach (var skinWrap in skinWraps)
                 {
                     // The scalp is moved to render queue 2504 so it draws after geometry at the
                     // default queue; the file's comment ties this to water.
-                    if (thing.ToString().Contains("Scalp"))
-                        thing.GPUmaterials[0].renderQueue = 2504;
+                    if (skinWrap.ToString().Contains("Scalp"))
+                        skinWrap.GPUmaterials[0].renderQueue = 2504;
                 }
                 
         }
@@ -251,9 +251,8 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
                 // The list is rebuilt from scratch on each scan, so people added or removed since
                 // the last scan are picked up.
                 activeSkin = new List<DAZSkinV2>();
-                foreach (var curAtom in Object.FindObjectsOfType(typeof(Atom)))
+                foreach (Atom atom in Object.FindObjectsOfType(typeof(Atom)))
                 {
-                    Atom atom = (Atom)curAtom;
                     if (atom.type == "Person")
                     {
                         DAZSkinV2 curskin = atom.GetComponentInChildren<DAZCharacterSelector>()?.selectedCharacter?.skin;
@@ -393,7 +392,7 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
         {
             // This is null until Update has scanned at least once; null > 0 is false in C#, so
             // that case takes the else branch.
-            var totalsills = activeSkin?.Count;
+            var activeSkinCount = activeSkin?.Count;
             int _MaskTexPropId = Shader.PropertyToID("_MaskTex");
             // VR eye cameras get a mask twice the camera width, which covers both eyes side by
             // side.
@@ -413,7 +412,7 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
             maskmaterial.SetColor("ScatteringColor", color.colorPicker.currentColor);
 
 
-            if (totalsills>0)
+            if (activeSkinCount>0)
             {
 
                 // Every renderer under this plugin's own atom is drawn once per entry in
@@ -489,7 +488,7 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
                     // Scatter Distance 0.1 it is 0.0058 at i = 1, 0.0036 at i = 2 and 0.0014 at i
                     // = 3. From i = 4 on, 0.08 * d - i * 0.022 * d is negative for any d > 0, so
                     // it clamps to 0.
-                    passingbuffer.SetGlobalFloat("_BlurStr", Mathf.Clamp01(0.08f * scatterDistance.val - (float)i * 0.022f * scatterDistance.val));  //While blurring, decrement the blurstrength
+                    passingbuffer.SetGlobalFloat("_BlurStr", Mathf.Clamp01(0.08f * scatterDistance.val - i * 0.022f * scatterDistance.val));  //While blurring, decrement the blurstrength
                     passingbuffer.SetGlobalVector("_BlurVec", new Vector4(1f, 0f, 0f, 0f));
                     // The four blits ping-pong between the two targets and each iteration ends in
                     // blurPass2. That ordering is why blurPass2, not blurPass1, is bound as
@@ -686,13 +685,13 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
         /// </summary>
         public static JSONStorableUrl SetupTexture2DChooser(MVRScript self, string label, string defaultValue, bool rightSide, TextureSetCallback callback)
         {
-            var jRestore = new JSONStorableUrl(label, defaultValue, url => { QueueLoadTexture(url, callback); }, "jpg|png|tif|tiff");
-            self.RegisterUrl(jRestore);
-            var fbrButton = self.CreateButton(label);
-            jRestore.suggestedPath = defaultDir;
-            jRestore.RegisterFileBrowseButton(fbrButton.button);
+            var textureUrl = new JSONStorableUrl(label, defaultValue, url => { QueueLoadTexture(url, callback); }, "jpg|png|tif|tiff");
+            self.RegisterUrl(textureUrl);
+            var browseButton = self.CreateButton(label);
+            textureUrl.suggestedPath = defaultDir;
+            textureUrl.RegisterFileBrowseButton(browseButton.button);
 
-            return jRestore;
+            return textureUrl;
         }
         /// <summary>
         /// This does nothing when the threaded image loader is absent or the url is null or empty,
@@ -831,9 +830,8 @@ namespace SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin
             var shortPluginId = storeId.Split('_')[0];
             var fullPluginId = manager.GetJSON()["plugins"][shortPluginId].Value;
             var lastDelim = fullPluginId.LastIndexOfAny(new char[] { '/', '\\' });
-            var varPath = fullPluginId.Substring(0, lastDelim);
 
-            return varPath;
+            return fullPluginId.Substring(0, lastDelim);
         }
 
         protected IEnumerator LoadShaderAndInit()
