@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using SimpleJSON;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -115,8 +114,8 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
         List<string> skinmatname = new List<string>();
 		
 // String arrays --------------------------------------------------------------------------------------
-        string[] string_array1 = new string[] { "EyeReflection-1", "EyeReflection", "0Irises", "0Irises-1", "Eyelashes", "Eyelashes-1","Cornea-1", "Cornea", "Sclera-1", "Sclera", "Pupils-1", "Pupils", "Tear", "Tear-1", "0Teeth-1", "0Teeth", "0Tongue","0Tongue-1","0InnerMouth-1","0InnerMouth"};
-        string[] string_array2 = new string[] { "Teeth", "Teeth-1", "Head", "Hips-2", "Genitalia", "Genitalia-1", "Feet", "Feet-1", "Shoulders", "Neck", "Hips", "Torso", "Nipples", "Forearms", "Tongue", "Ears", "Legs", "Nostrils", "Lacrimals", "Lips", "Face", "Hands", "Legs", "defaultMat", "Head-1", "Shoulders-1", "Neck-1", "Hips-1", "Torso-1", "Nipples-1", "Forearms-1", "Tongue-1", "Ears-1", "Legs-1", "Nostrils-1", "Lacrimals-1", "Lips-1", "Face-1", "Hands-1", "Legs-1", "defaultMat-1", "InnerMouth", "InnerMouth-1", "Gums", "Gums-1", "0Sclera", "0Sclera-1", "Irises", "Irises-1", "Fingernails", "Fingernails-1", "Toenails", "Toenails-1" };
+        string[] tessellationExcludedNames = new string[] { "EyeReflection-1", "EyeReflection", "0Irises", "0Irises-1", "Eyelashes", "Eyelashes-1","Cornea-1", "Cornea", "Sclera-1", "Sclera", "Pupils-1", "Pupils", "Tear", "Tear-1", "0Teeth-1", "0Teeth", "0Tongue","0Tongue-1","0InnerMouth-1","0InnerMouth"};
+        string[] maskMaterialNames = new string[] { "Teeth", "Teeth-1", "Head", "Hips-2", "Genitalia", "Genitalia-1", "Feet", "Feet-1", "Shoulders", "Neck", "Hips", "Torso", "Nipples", "Forearms", "Tongue", "Ears", "Legs", "Nostrils", "Lacrimals", "Lips", "Face", "Hands", "Legs", "defaultMat", "Head-1", "Shoulders-1", "Neck-1", "Hips-1", "Torso-1", "Nipples-1", "Forearms-1", "Tongue-1", "Ears-1", "Legs-1", "Nostrils-1", "Lacrimals-1", "Lips-1", "Face-1", "Hands-1", "Legs-1", "defaultMat-1", "InnerMouth", "InnerMouth-1", "Gums", "Gums-1", "0Sclera", "0Sclera-1", "Irises", "Irises-1", "Fingernails", "Fingernails-1", "Toenails", "Toenails-1" };
 
 //Shaders --------------------------------------------------------------------------------------
         protected Shader shader;
@@ -222,17 +221,17 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
                 this.RegisterColor(color);
                 this.CreateColorPicker(color, true);
                 
-                var arr = new List<string>();
-                arr.Add("1");
-                arr.Add("0.50");
-                arr.Add("0.25");
-                arr.Add("0.125");
+                var samplingOptions = new List<string>();
+                samplingOptions.Add("1");
+                samplingOptions.Add("0.50");
+                samplingOptions.Add("0.25");
+                samplingOptions.Add("0.125");
                 
                 // The chooser's stored value is mirrored into _selectedsamplingRes, which AddSSS
                 // parses with the invariant culture, so "0.50" always reads as a half.
                 this._samplingRes = new JSONStorableStringChooser("StorableChooser", null, _selectedsamplingRes.val, "Sampling Resolution", SetSamplingRes);
                 this.CreatePopup(_samplingRes, true);
-                this._samplingRes.choices = arr;
+                this._samplingRes.choices = samplingOptions;
                 this.RegisterStringChooser(this._samplingRes);
                 this.RegisterUrl(this.loadedShaderPath);
             
@@ -283,16 +282,16 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
 
         private void fixScalp()
         {
-            DAZSkinWrap[] _instances = containingAtom.gameObject.GetComponentsInChildren<DAZSkinWrap>(false);
-            foreach (DAZSkinWrap i in _instances)
+            DAZSkinWrap[] skinWraps = containingAtom.gameObject.GetComponentsInChildren<DAZSkinWrap>(false);
+            foreach (DAZSkinWrap skinWrap in skinWraps)
             {
-                if (i.ToString().Contains("Scalp"))
+                if (skinWrap.ToString().Contains("Scalp"))
                 {
                     // Scalp materials with an alpha adjust at or below the threshold are moved to
                     // render queue 2504. At the default -1, only materials at exactly -1 are
                     // affected.
-                    if (i.GPUmaterials[0].GetFloat("_AlphaAdjust") <= scalpalphathreshold.val)
-                        i.GPUmaterials[0].renderQueue = 2504;
+                    if (skinWrap.GPUmaterials[0].GetFloat("_AlphaAdjust") <= scalpalphathreshold.val)
+                        skinWrap.GPUmaterials[0].renderQueue = 2504;
                 }
             }
         }
@@ -334,10 +333,10 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
                 foreach (var sm in skin.GPUmaterials)
                 {
                     skinmatname.Add(sm.name);
-                    // Eye, teeth, tongue and inner-mouth materials from string_array1 are excluded
-                    // from tessellation. Every name is still recorded in skinmatname, so its
-                    // indices stay aligned with GPUmaterials.
-                    if (sm != null && sm.name != string_array1[0] && sm.name != string_array1[1] && sm.name != string_array1[2] && sm.name != string_array1[3] && sm.name != string_array1[4] && sm.name != string_array1[5] && sm.name != string_array1[6] && sm.name != string_array1[7] && sm.name != string_array1[8] && sm.name != string_array1[9] && sm.name != string_array1[10] && sm.name != string_array1[11] && sm.name != string_array1[12] && sm.name != string_array1[13] && sm.name != string_array1[14] && sm.name != string_array1[15] && sm.name != string_array1[16] && sm.name != string_array1[17] && sm.name != string_array1[18] && sm.name != string_array1[19])
+                    // Eye, teeth, tongue and inner-mouth materials named in tessellationExcludedNames
+                    // are excluded from tessellation. Every name is still recorded in skinmatname,
+                    // so its indices stay aligned with GPUmaterials.
+                    if (sm != null && sm.name != tessellationExcludedNames[0] && sm.name != tessellationExcludedNames[1] && sm.name != tessellationExcludedNames[2] && sm.name != tessellationExcludedNames[3] && sm.name != tessellationExcludedNames[4] && sm.name != tessellationExcludedNames[5] && sm.name != tessellationExcludedNames[6] && sm.name != tessellationExcludedNames[7] && sm.name != tessellationExcludedNames[8] && sm.name != tessellationExcludedNames[9] && sm.name != tessellationExcludedNames[10] && sm.name != tessellationExcludedNames[11] && sm.name != tessellationExcludedNames[12] && sm.name != tessellationExcludedNames[13] && sm.name != tessellationExcludedNames[14] && sm.name != tessellationExcludedNames[15] && sm.name != tessellationExcludedNames[16] && sm.name != tessellationExcludedNames[17] && sm.name != tessellationExcludedNames[18] && sm.name != tessellationExcludedNames[19])
                     {
                         // The transparent compute-buffer shader is left in place, and every other
                         // listed material is switched to the tessellated shader.
@@ -463,7 +462,7 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
                     sss1Materials[i].CopyPropertiesFromMaterial(skin.GPUmaterials[i]);
                     sss1Materials[i].SetColor("ScatteringColor", color.colorPicker.currentColor);
                     if (!diffuseSSS.val)
-                        sss1Materials[i].SetTexture("_MainTex", (Texture)null);
+                        sss1Materials[i].SetTexture("_MainTex", null);
                     
                     // Each region texture goes to _MainTex2 only for its listed material names. A
                     // texture that has not loaded yet, which is null, leaves whatever value was
@@ -500,9 +499,9 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
                 // read it.
                 AddMakeSSSMaskCommands(passingbuffer , passingcam);
 
-                int RT = Shader.PropertyToID("_CPSSSSSBlur1");
-                int RT2 = Shader.PropertyToID("_CPSSSSSBlur2");
-                int RT3 = Shader.PropertyToID("_CPSSSSSSource");
+                int blurPass1 = Shader.PropertyToID("_CPSSSSSBlur1");
+                int blurPass2 = Shader.PropertyToID("_CPSSSSSBlur2");
+                int temporaryRenderTexture = Shader.PropertyToID("_CPSSSSSSource");
                 int width = -1;
                 int height = -1;
                 if (passingcam != null && passingbuffer.name == "Screen Space Subsurface Scattering")
@@ -511,25 +510,25 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
                     // buffer, identified by its name; for example "0.50" on a 1920x1080 view gives
                     // 960x540 targets. Every other buffer keeps -1, which means full camera
                     // resolution.
-                    width = (int)(float.Parse(_selectedsamplingRes.val, CultureInfo.InvariantCulture) * passingcam.pixelWidth)/1;
-                    height = (int)(float.Parse(_selectedsamplingRes.val, CultureInfo.InvariantCulture) * passingcam.pixelHeight)/1;
+                    width = (int)(float.Parse(_selectedsamplingRes.val, CultureInfo.InvariantCulture) * passingcam.pixelWidth);
+                    height = (int)(float.Parse(_selectedsamplingRes.val, CultureInfo.InvariantCulture) * passingcam.pixelHeight);
                 }
 
-                passingbuffer.GetTemporaryRT(RT, width, height, 16, FilterMode.Bilinear, RenderTextureFormat.ARGBFloat);
-                passingbuffer.GetTemporaryRT(RT2, width, height, 16, FilterMode.Bilinear, RenderTextureFormat.ARGBFloat);
+                passingbuffer.GetTemporaryRT(blurPass1, width, height, 16, FilterMode.Bilinear, RenderTextureFormat.ARGBFloat);
+                passingbuffer.GetTemporaryRT(blurPass2, width, height, 16, FilterMode.Bilinear, RenderTextureFormat.ARGBFloat);
 
                 
-                passingbuffer.GetTemporaryRT(RT3, -1, -1, 24, FilterMode.Bilinear, RenderTextureFormat.ARGBFloat);
+                passingbuffer.GetTemporaryRT(temporaryRenderTexture, -1, -1, 24, FilterMode.Bilinear, RenderTextureFormat.ARGBFloat);
                 // The slider value is scaled by 0.01 * 0.05 * 0.2 = 0.0001 before it reaches the
                 // shader, so the default 0.05 becomes 0.000005.
                 passingbuffer.SetGlobalFloat("_SoftDepthBias", (0.01f * softDepthBias.val * 0.05f * 0.2f));
-                // RT2 seeds the blur chain, while RT3 keeps an untouched copy of the frame that
-                // the final composite reads from.
-                passingbuffer.Blit(BuiltinRenderTextureType.CameraTarget, RT2);
-                passingbuffer.Blit(BuiltinRenderTextureType.CameraTarget, RT3);
+                // blurPass2 seeds the blur chain, while temporaryRenderTexture keeps an untouched
+                // copy of the frame that the final composite reads from.
+                passingbuffer.Blit(BuiltinRenderTextureType.CameraTarget, blurPass2);
+                passingbuffer.Blit(BuiltinRenderTextureType.CameraTarget, temporaryRenderTexture);
                 // Each iteration does four directional passes: horizontal, vertical and the two
-                // diagonals. The ping-pong ends in RT2, which is what gets bound as _BlurTex
-                // below. At zero iterations RT2 still holds the unblurred camera copy.
+                // diagonals. The ping-pong ends in blurPass2, which is what gets bound as _BlurTex
+                // below. At zero iterations blurPass2 still holds the unblurred camera copy.
                 for (int i = 1; i <= (int)blurIterations.val; i++)
                 {
                     // Each pass blurs less than the one before it: at distance 0.051, pass 1 gives
@@ -538,27 +537,27 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
                     // and clamp to zero.
                     passingbuffer.SetGlobalFloat("_BlurStr", Mathf.Clamp01(scatterDistance.val * 0.08f - i * 0.022f * scatterDistance.val));
                     passingbuffer.SetGlobalVector("_BlurVec", new Vector4(1, 0, 0, 0));
-                    passingbuffer.Blit(RT2, RT, blurshadermaterial2, 0);
+                    passingbuffer.Blit(blurPass2, blurPass1, blurshadermaterial2, 0);
                     passingbuffer.SetGlobalVector("_BlurVec", new Vector4(0, 1, 0, 0));
-                    passingbuffer.Blit(RT, RT2, blurshadermaterial2, 0);
+                    passingbuffer.Blit(blurPass1, blurPass2, blurshadermaterial2, 0);
                     passingbuffer.SetGlobalVector("_BlurVec", new Vector4(1, 1, 0, 0).normalized);
-                    passingbuffer.Blit(RT2, RT, blurshadermaterial2, 0);
+                    passingbuffer.Blit(blurPass2, blurPass1, blurshadermaterial2, 0);
                     passingbuffer.SetGlobalVector("_BlurVec", new Vector4(-1, 1, 0, 0).normalized);
-                    passingbuffer.Blit(RT, RT2, blurshadermaterial2, 0);
+                    passingbuffer.Blit(blurPass1, blurPass2, blurshadermaterial2, 0);
                 }
-                passingbuffer.SetGlobalTexture("_BlurTex", RT2);
+                passingbuffer.SetGlobalTexture("_BlurTex", blurPass2);
                 passingbuffer.SetGlobalFloat("_EffectStr", scatterIntensity.val);
                 // At the default 0.20, 0.80 of the original lighting is kept.
                 passingbuffer.SetGlobalFloat("_PreserveOriginal", 1 - affectDirect.val);
                 // Pass 1 composites the blurred result over the saved source back into the camera
                 // target.
-                passingbuffer.Blit(RT3, BuiltinRenderTextureType.CameraTarget, blurshadermaterial2, 1); // need a blit that doesn't use destination alpha
+                passingbuffer.Blit(temporaryRenderTexture, BuiltinRenderTextureType.CameraTarget, blurshadermaterial2, 1); // need a blit that doesn't use destination alpha
                 
                 // The temporaries are released inside the same buffer that got them, so the buffer
                 // can be rebuilt every frame without holding targets between frames.
-                passingbuffer.ReleaseTemporaryRT(RT);
-                passingbuffer.ReleaseTemporaryRT(RT2);
-                passingbuffer.ReleaseTemporaryRT(RT3);
+                passingbuffer.ReleaseTemporaryRT(blurPass1);
+                passingbuffer.ReleaseTemporaryRT(blurPass2);
+                passingbuffer.ReleaseTemporaryRT(temporaryRenderTexture);
             } //end if SSS enabled
         } //AddSSS command buffer End
         
@@ -669,30 +668,30 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
                 QueueLoadTexture(url, FaceTextureLoaded);
             }, "jpg|png|tif|tiff");
             RegisterUrl(storable1FaceUrl);
-            var sssl1fil = CreateButton("Load Face Subdermis Texture");
+            var storable1ButtonFace = CreateButton("Load Face Subdermis Texture");
             storable1FaceUrl.suggestedPath = defaultDir;
-            storable1FaceUrl.RegisterFileBrowseButton(sssl1fil.button);
+            storable1FaceUrl.RegisterFileBrowseButton(storable1ButtonFace.button);
             storable1TorsoUrl = new JSONStorableUrl("Load Torso Subdermis Texture", torsopath, url => {
                 QueueLoadTexture(url, TorsoTextureLoaded);
             }, "jpg|png|tif|tiff");
             RegisterUrl(storable1TorsoUrl);
-            var sssl1tt = CreateButton("Load Torso Subdermis Texture");
+            var storable1ButtonTorso = CreateButton("Load Torso Subdermis Texture");
             storable1TorsoUrl.suggestedPath = defaultDir;
-            storable1TorsoUrl.RegisterFileBrowseButton(sssl1tt.button);
+            storable1TorsoUrl.RegisterFileBrowseButton(storable1ButtonTorso.button);
             storable1LimbsUrl = new JSONStorableUrl("Load Limbs Subdermis Texture", limbspath, url => {
                 QueueLoadTexture(url, LimbsTextureLoaded);
             }, "jpg|png|tif|tiff");
             RegisterUrl(storable1LimbsUrl);
-            var sssl1lb = CreateButton("Load Limbs Subdermis Texture");
+            var storable1ButtonLimbs = CreateButton("Load Limbs Subdermis Texture");
             storable1LimbsUrl.suggestedPath = defaultDir;
-            storable1LimbsUrl.RegisterFileBrowseButton(sssl1lb.button);
+            storable1LimbsUrl.RegisterFileBrowseButton(storable1ButtonLimbs.button);
             storable1GensUrl = new JSONStorableUrl("Load Gens Subdermis Texture", genspath, url => {
                 QueueLoadTexture(url, GensTextureLoaded);
             }, "jpg|png|tif|tiff");
             RegisterUrl(storable1GensUrl);
-            var sssl1gt = CreateButton("Load Gens Subdermis Texture");
+            var storable1ButtonGens = CreateButton("Load Gens Subdermis Texture");
             storable1GensUrl.suggestedPath = defaultDir;
-            storable1GensUrl.RegisterFileBrowseButton(sssl1gt.button);
+            storable1GensUrl.RegisterFileBrowseButton(storable1ButtonGens.button);
             QueueLoadTexture(facepath, FaceTextureLoaded);
             QueueLoadTexture(torsopath, TorsoTextureLoaded);
             QueueLoadTexture(limbspath, LimbsTextureLoaded);
@@ -700,12 +699,12 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
         }        
 
         public static JSONStorableUrl SetupTexture2DChooser(MVRScript self, string label, string defaultValue, bool rightSide, TextureSetCallback callback) {
-            var j = new JSONStorableUrl(label, defaultValue, (url) => { QueueLoadTexture(url, callback); }, "jpg|png|tif|tiff");
-            self.RegisterUrl(j);            
-            var t = self.CreateButton(label, rightSide);
-            j.suggestedPath = defaultDir;
-            j.RegisterFileBrowseButton(t.button);
-            return j;            
+            var textureUrl = new JSONStorableUrl(label, defaultValue, (url) => { QueueLoadTexture(url, callback); }, "jpg|png|tif|tiff");
+            self.RegisterUrl(textureUrl);            
+            var browseButton = self.CreateButton(label, rightSide);
+            textureUrl.suggestedPath = defaultDir;
+            textureUrl.RegisterFileBrowseButton(browseButton.button);
+            return textureUrl;            
         }//Setup Texture2DChooser
 
         /// <summary>
@@ -821,7 +820,7 @@ namespace SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin
             // saved plugins list, and the returned path is the folder without a trailing
             // separator.
             var actualStoreId = storeId.Split('_')[0];
-            string pluginPath = ((JSONNode) manager.GetJSON()["plugins"])[actualStoreId].Value;
+            string pluginPath = manager.GetJSON()["plugins"][actualStoreId].Value;
 
             return pluginPath.Substring(0, pluginPath.LastIndexOfAny(new char[] { '/', '\\' }) );
         }//GetPluginPath END
