@@ -19,8 +19,8 @@ public static class Host
     // Enough frames for the start, a 60-frame person scan and a 250-frame scalp cycle.
     public const int StartFrames = 330;
     public const string TransparentShader = "Custom/Subsurface/TransparentGlossNMNoCullSeparateAlphaComputeBuff";
-    public static readonly string SessionFile = Path.Combine(Root(), "001_SubsurfaceScatteringSkinBetaSess", "src", "SSSSkin_ValroLin.cs");
-    public static readonly string PersonFile = Path.Combine(Root(), "002_SubsurfaceScatteringSkinBetaPers", "src", "SubsurfaceScatteringSkinBeta_PersonAtom_Tessellation_ValroLin.cs");
+    public static readonly string SessionFile = Path.Combine(Root(), "SubsurfaceScatteringSkinBetaSessionPlugin_ValroLin", "SSSSkin_ValroLin.cs");
+    public static readonly string PersonFile = Path.Combine(Root(), "SubsurfaceScatteringSkinBeta_PersonAtom_ValroLin", "SubsurfaceScatteringSkinBeta_PersonAtom_Tessellation_ValroLin.cs");
 
     static readonly string[] skinMaterials =
     {

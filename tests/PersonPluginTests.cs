@@ -1,4 +1,4 @@
-// The Person plugin (002) on the first Person, as the example hosts it.
+// The Person plugin on the first Person, as the example hosts it.
 using System;
 using System.Linq;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// The session plugin (001) on the atom that is not a Person, as the example hosts it.
+// The session plugin on the atom that is not a Person, as the example hosts it.
 using System.Linq;
 using UnityEngine;
 using Xunit;
